@@ -374,7 +374,14 @@ public partial class MainWindow : Window
         }
         // The marker and pending folder are set before checking, so an interrupted repair
         // continues as an install on the next JUGAR.
-        File.WriteAllText(Path.Combine(destino, ".instalando"), "reparación de Prodigy sin terminar");
+        try { File.WriteAllText(Path.Combine(destino, ".instalando"), "reparación de Prodigy sin terminar"); }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "No se puede reparar ahí:\n" + ex.Message,
+                            "Prodigy Custom Server", MessageBoxButton.OK, MessageBoxImage.Warning);
+            await Preparar();
+            return;
+        }
         ajustes.InstalacionPendiente = destino;
         ajustes.Guardar();
         instalando = true;

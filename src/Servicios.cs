@@ -273,7 +273,9 @@ namespace ProdigyLauncher
                                 long ya = File.Exists(temporal) ? new FileInfo(temporal).Length : 0;
                                 // Más de lo pedido: lo que hay aquí no es
                                 // nuestro archivo. Fuera, y empieza de cero.
-                                if (ya > a.Tamano) { File.Delete(temporal); Interlocked.Add(ref hecho, -ya); ya = 0; }
+                                // PorDescargar lo contó hasta a.Tamano; en un reintento,
+                                // hecho ya llevaba cada byte que se escribió.
+                                if (ya > a.Tamano) { File.Delete(temporal); Interlocked.Add(ref hecho, intento == 1 ? -a.Tamano : -ya); ya = 0; }
                                 // A .descarga file left complete by an earlier run skips the
                                 // request and goes straight to the size and MD5 checks.
                                 if (ya < a.Tamano || !File.Exists(temporal))

@@ -270,7 +270,7 @@ public partial class MainWindow : Window
             // Creating the folder and the marker file proves the folder is writable before the
             // space check. The marker stays until the install succeeds.
             Directory.CreateDirectory(destino);
-            File.WriteAllText(Path.Combine(destino, ".instalando"), "instalación de Prodigy sin terminar");
+            File.WriteAllText(Path.Combine(destino, Servicios.MarcaInstalando), "instalación de Prodigy sin terminar");
         }
         catch (Exception e)
         {
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
 
         // Only after success is the marker removed, the pending folder cleared and the folder made
         // the client folder before a full check.
-        File.Delete(Path.Combine(destino, ".instalando"));
+        File.Delete(Path.Combine(destino, Servicios.MarcaInstalando));
         ajustes.InstalacionPendiente = "";
         ajustes.CarpetaCliente = destino;
         ajustes.Guardar();
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         }
         // The marker and pending folder are set before checking, so an interrupted repair
         // continues as an install on the next JUGAR.
-        try { File.WriteAllText(Path.Combine(destino, ".instalando"), "reparación de Prodigy sin terminar"); }
+        try { File.WriteAllText(Path.Combine(destino, Servicios.MarcaInstalando), "reparación de Prodigy sin terminar"); }
         catch (Exception ex)
         {
             MessageBox.Show(this, "No se puede reparar ahí:\n" + ex.Message,
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
 
         if (estado == 0)
         {
-            File.Delete(Path.Combine(destino, ".instalando"));
+            File.Delete(Path.Combine(destino, Servicios.MarcaInstalando));
             ajustes.InstalacionPendiente = "";
             ajustes.Guardar();
             await Preparar();

@@ -106,11 +106,11 @@ public partial class MainWindow : Window
                 ajustes.Guardar();
             }
 
-            var progreso = new Progress<Avance>(a => Barra(2, a));
+            var progreso2 = new Progress<Avance>(a => Barra(2, a));
             Barra(2, new Avance(0, "Buscando actualizaciones..."));
             Avance resultado;
             // An update failure is shown in bar 2 but does not stop the client check below.
-            try { resultado = await Servicios.Actualizar(config.ManifiestoUrl, carpeta, progreso); }
+            try { resultado = await Servicios.Actualizar(config.ManifiestoUrl, carpeta, progreso2); }
             catch (Exception e) { resultado = new Avance(0, "Error al actualizar: " + e.Message); }
             Barra(2, resultado);
             // A fraction of at least 1 counts as done, and anything lower leaves the flag false.
